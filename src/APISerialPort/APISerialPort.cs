@@ -723,6 +723,27 @@ namespace APISerialPort
         }
     }
 
+    /// <summary>
+    /// Event Arguments for the SerialReceivedEvent (serial port).
+    /// </summary>
+    public class SerialReceivedEventArgs : EventArgs
+    {
+        /// <summary>
+        /// The eventcode passed.
+        /// </summary>
+        public SerialReceived EventType;
+
+        /// <summary>
+        /// Constructor.
+        /// </summary>
+        /// <param name="EventType">The eventCode to fire.</param>
+        public SerialReceivedEventArgs(SerialReceived EventType)
+            : base()
+        {
+            this.EventType = EventType;
+        }
+    }
+
 	/// <summary>
 	/// Handler for the SerialPinChangedEvent
 	/// </summary>

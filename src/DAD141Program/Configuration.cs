@@ -39,7 +39,7 @@ namespace DAD141Program
                     string[] SplitPath;
 
                     // Split the executable path into its folder components
-                    SplitPath = Application.ExecutablePath.Split('\\');
+                    SplitPath = Application.ExecutablePath.Split(Path.DirectorySeparatorChar);
 
                     // Filename = DAD141Program.exe
                     string filename = SplitPath[SplitPath.Length - 1];
