@@ -102,6 +102,7 @@ namespace DAD141Program.Tests
                     ((Button)Harness.Field(dlg, "btOK")).PerformClick();
                 }));
                 Harness.WaitFor(() => h.Get<ToolStripComboBox>("cbxComport").Items.Count == entries + 1, "the new entry");
+                Assert.Equal(new IPEndPoint(IPAddress.Loopback, port), Harness.Field(dlg, "nIPEndPoint"));
                 Assert.Equal(IPAddress.Loopback, h.OnUi(() => h.Get<ToolStripComboBox>("cbxComport").SelectedItem));
                 Assert.Equal(port.ToString(), h.OnUi(() => Configuration.RootNode["IPConfig"]["PORT"].InnerText));
                 h.Click(h.Form, "btProgram");
