@@ -34,6 +34,7 @@ namespace Dad141Device
         uint upper;
         int records;
         List<IDisposable> open = new List<IDisposable>();
+        TcpListener listener;
 
         /// <summary>A module in its application holds a programmed image; a bare bootloader none.</summary>
         public Dad141Device(int ad, bool bootloader)
@@ -112,8 +113,10 @@ namespace Dad141Device
                     programmed = true;
                     return true;
                 case 4:
+                    if (b[0] != 2)
+                        return false;
                     upper = (uint)((b[4] << 8) + b[5]) << 16;
-                    return b[0] == 2;
+                    return true;
             }
             return false;
         }
@@ -171,9 +174,8 @@ namespace Dad141Device
         /// <summary>Serve TCP on 127.0.0.1; port 0 takes a free one. Returns the port.</summary>
         public int StartTcp(int port)
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+            listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
-            open.Add(new Stopper(listener.Stop));
             Run(() =>
             {
                 while (true)
@@ -224,13 +226,12 @@ namespace Dad141Device
                     rs[6] = rq[6];
                     rs[7] = 4;
                     rs[8] = (byte)(2 * count);
-                    // Register 1 holds the AD setting, low byte first.
-                    for (int r = start; r < start + count; r++)
-                        if (r == 1)
-                        {
-                            rs[9 + 2 * (r - start)] = (byte)AD;
-                            rs[10 + 2 * (r - start)] = (byte)(AD >> 8);
-                        }
+                    // Register 1 holds the AD setting, low byte first; the others read 0.
+                    if (start <= 1 && 1 < start + count)
+                    {
+                        rs[9 + 2 * (1 - start)] = (byte)AD;
+                        rs[10 + 2 * (1 - start)] = (byte)(AD >> 8);
+                    }
                     udp.Send(rs, rs.Length, from);
                     Console.WriteLine("Modbus search from {0} answered", from);
                 }
@@ -239,16 +240,11 @@ namespace Dad141Device
 
         public void Dispose()
         {
+            if (listener != null)
+                listener.Stop();
             lock (open)
                 foreach (IDisposable d in open)
-                d.Dispose();
-        }
-
-        class Stopper : IDisposable
-        {
-            Action stop;
-            public Stopper(Action stop) { this.stop = stop; }
-            public void Dispose() { stop(); }
+                    d.Dispose();
         }
 
         /// <summary>
