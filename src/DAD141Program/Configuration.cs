@@ -31,10 +31,11 @@ namespace DAD141Program
         public static XmlNode RootNode
         {
             // The document is loaded once on first access and then cached. This is not guarded
-            // against concurrent first access from several threads.
+            // against concurrent first access from several threads. A document that failed to
+            // load has no root and is loaded again.
             get
             {
-                if (Doc == null)
+                if (Doc == null || Doc.DocumentElement == null)
                 {
                     string[] SplitPath;
 

@@ -840,8 +840,8 @@ namespace DAD141Program {
                                         this.Send(ss + "\r");
                                     }
                                 }
-                                this.progressBar1.Value = (int)(100.0 * (this.CurrentAddr - this.Source.ProgramData.StartAddr) /
-                                        (this.Source.ProgramData.EndAddr - this.Source.ProgramData.StartAddr));
+                                this.progressBar1.Value = (int)(100.0 * (this.CurrentAddr - (this.Source.ProgramData.StartAddr & 0xFFFFFFF0)) /
+                                        (this.Source.ProgramData.EndAddr - (this.Source.ProgramData.StartAddr & 0xFFFFFFF0)));
                                 this.toolStripStatusLabel1.Text = "Programming " + this.CurrentAddr.ToString("X8");
                             } else {
                                 this.toolStripStatusLabel1.Text = "Programming post operations";
@@ -923,9 +923,10 @@ namespace DAD141Program {
         /// <param name="msg">The string to display</param>
         private void ErrMsg(string msg) {
             // The old state is kept only to show in the caption. The cleanup in ShutDown runs on
-            // the next call of PrgrmState.
+            // the next call of PrgrmState, at the latest when t1 runs out.
             PgrmMainState PS = State;
             State = new PgrmMainState(PgrmMainState.MainState.ShutDown);
+            this.t1 = 2;
             MessageBox.Show(msg,"DAD Programming [" + PS.ToString() + "]",MessageBoxButtons.OK,MessageBoxIcon.Stop);
             this.toolStripStatusLabel1.Text = "Failed";
         }

@@ -151,6 +151,24 @@ namespace DAD141Program.Tests
         }
 
         [Fact]
+        public void Job5_UnalignedStartShowsItsFirstRecord()
+        {
+            int port;
+            using (Dad141Device.Dad141Device dev = Device(0, true, out port))
+            using (Harness h = new Harness(port))
+            {
+                // Starts 8 bytes into a 16-byte block, so the first record goes out from 0xFFE0.
+                dev.NakRecord = 1;
+                h.Program(":08FFE8000001020304050607F5\n:00000001FF\n", "127.0.0.1", 0);
+                h.AnswerMessageBox("Yes");
+                h.WaitForForm("MessageBoxForm");
+                string status = h.Status;
+                Assert.Equal("DAD Programming [Program]: Programming failed\n At: 0000FFE0", h.AnswerMessageBox("OK"));
+                Assert.Equal("Programming 0000FFE0", status);
+            }
+        }
+
+        [Fact]
         public void Job6_ProgramOverSerialFromAnErasedBootloader()
         {
             using (SerialPair pair = new SerialPair())
@@ -207,6 +225,10 @@ namespace DAD141Program.Tests
                     h.Program(Harness.TwoPages, "127.0.0.1", 63);
                     h.AnswerMessageBox("Yes");
                     Assert.Equal("DAD Programming [IDLE]: Can't access DAD.", h.AnswerMessageBox("OK"));
+                    Harness.WaitFor(() => h.Get<Button>("btProgram").Enabled, "the programmer to stop");
+                    Socket program = silent.AcceptSocket();
+                    program.ReceiveTimeout = 5000;
+                    while (program.Receive(new byte[64]) > 0) { }
                 }
             }
             finally { silent.Stop(); }
