@@ -6,4 +6,6 @@ root=$(cd "$(dirname "$0")/.." && pwd)
 lib=$(mktemp -d)/libmodemlines.so
 gcc -shared -fPIC -o "$lib" "$root/stubs/modemlines.c" -ldl
 export LD_PRELOAD="$lib" MONO_IOMAP=all
-xvfb-run -a -s "-screen 0 1024x768x24" dotnet test "$root/DAD141Program.sln"
+# No build node outlives the run, and a run that hangs ends as a failure after 30 minutes.
+export MSBUILDDISABLENODEREUSE=1
+xvfb-run -a -s "-screen 0 1024x768x24" timeout -k 30 1800 dotnet test "$root/DAD141Program.sln"

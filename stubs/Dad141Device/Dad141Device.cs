@@ -135,8 +135,8 @@ namespace Dad141Device
             File.WriteAllBytes(ImagePath, image);
         }
 
-        /// <summary>Reads commands from a stream and writes the answers; false when it restarts.</summary>
-        bool Serve(Stream s)
+        /// <summary>Reads commands from one stream and writes the answers to another; false when it restarts.</summary>
+        bool Serve(Stream s, Stream output)
         {
             StringBuilder line = new StringBuilder();
             int c;
@@ -155,8 +155,8 @@ namespace Dad141Device
                 if (answer != null)
                 {
                     byte[] bb = Encoding.ASCII.GetBytes(answer);
-                    s.Write(bb, 0, bb.Length);
-                    s.Flush();
+                    output.Write(bb, 0, bb.Length);
+                    output.Flush();
                 }
                 if (restart)
                     return false;
@@ -186,7 +186,7 @@ namespace Dad141Device
                     Run(() =>
                     {
                         // A restart into the bootloader or the application drops the connection.
-                        try { Serve(client.GetStream()); }
+                        try { Serve(client.GetStream(), client.GetStream()); }
                         finally { client.Close(); Interlocked.Decrement(ref Connections); }
                     });
                 }
@@ -197,10 +197,14 @@ namespace Dad141Device
         /// <summary>Serve a serial device, e.g. one end of a pseudo-terminal pair.</summary>
         public void StartSerial(string path)
         {
-            FileStream fs = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+            // One stream each way: Mono's FileStream, reading and writing through one buffer, sends
+            // the bytes it read back out with the next answer.
+            FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
+            FileStream output = new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
             open.Add(fs);
+            open.Add(output);
             // On a serial line a restart keeps the line: the next command goes to the new mode.
-            Run(() => { while (!Serve(fs)) { } });
+            Run(() => { while (!Serve(fs, output)) { } });
         }
 
         /// <summary>Answer Modbus read-input-registers requests (function 4) on UDP.</summary>

@@ -156,9 +156,15 @@ namespace DAD141Program.Tests
 
         public void Dispose()
         {
+            // Each test's UI thread ends before the next one starts, so no two share the display.
+            // Mono's loop can miss the main form's close (e.g. right after a message box's loop),
+            // and then runs on with no form: that thread is aborted.
             if (ui.IsAlive)
             {
-                Form.BeginInvoke(new Action(Form.Close));
+                if (!Form.IsDisposed)
+                    Form.BeginInvoke(new Action(Form.Close));
+                if (!ui.Join(5000))
+                    ui.Abort();
                 ui.Join(20000);
             }
         }
