@@ -24,7 +24,7 @@ namespace APISerialPort
         /// <summary>
         /// Wait failed
         /// </summary>
-        WAIT_FAILED = unchecked((UInt32)0xFFFFFFFF),
+        WAIT_FAILED = 0xFFFFFFFF,
         /// <summary>
         /// Infinite wait
         /// </summary>

@@ -710,7 +710,7 @@ namespace DAD141Program {
                                         // IDName keeps the whole reply. Substring(2,3) later takes
                                         // three characters after "D:", e.g. "D:1410" gives "141",
                                         // so the reply must be at least 5 characters long.
-                                        IDName = answerstr.ToString();
+                                        IDName = answerstr;
                                         Send("C\r");
                                         State.Sub++;
                                     } else if(answerstr.ToUpper().Contains("D:0000")) {
@@ -771,7 +771,7 @@ namespace DAD141Program {
                             break;
                         case 2:
                             if(CheckID(answerstr)) {
-                                IDName = answerstr.ToString();
+                                IDName = answerstr;
                                 toolStripStatusLabel1.Text = "Erase ..";
                                 this.Send("E\r"); this.t1 = 60;
                                 State.Main = PgrmMainState.MainState.Erase;
@@ -808,8 +808,7 @@ namespace DAD141Program {
                                 // never gets this record.
                                 if(this.CurrentPage != (this.CurrentAddr >> 16)) {
                                     this.CurrentPage = (this.CurrentAddr >> 16);
-                                    string ll = this.Source.GetHexRecord(CurrentAddr);
-                                    this.Send(ll + "\r");
+                                    this.Send(this.Source.GetHexRecord(CurrentAddr) + "\r");
                                 } else {
                                     // 16-byte blocks for which CheckFF returns true are skipped
                                     // without being sent. The loop stops at the last block below
@@ -835,9 +834,8 @@ namespace DAD141Program {
                                         this.CurrentPage = (this.CurrentAddr >> 16);
                                         this.Send(this.Source.GetHexRecord(CurrentAddr) + "\r");
                                     } else {
-                                        string ss = this.Source.GetHexRecord(CurrentAddr,16);
                                         NextAddr = CurrentAddr + 16;
-                                        this.Send(ss + "\r");
+                                        this.Send(this.Source.GetHexRecord(CurrentAddr,16) + "\r");
                                     }
                                 }
                                 this.progressBar1.Value = (int)(100.0 * (this.CurrentAddr - (this.Source.ProgramData.StartAddr & 0xFFFFFFF0)) /
@@ -852,9 +850,9 @@ namespace DAD141Program {
                                 this.t1 = 20;
                             }
                         } else
-                            ErrMsg("Programming failed\n" + " At: " + (this.CurrentAddr).ToString("X8"));
+                            ErrMsg("Programming failed\n" + " At: " + this.CurrentAddr.ToString("X8"));
                     } else
-                        ErrMsg("Programming timed out\n" + " At: " + (this.CurrentAddr).ToString("X8"));
+                        ErrMsg("Programming timed out\n" + " At: " + this.CurrentAddr.ToString("X8"));
                     break;
                 case PgrmMainState.MainState.PostOp:
                     switch(State.Sub) {

@@ -55,10 +55,10 @@ namespace DAD141Program
             {
                 if (unicast.Address.AddressFamily == AddressFamily.InterNetwork)
                 {
-                    address = (IPAddress)unicast.Address;
+                    address = unicast.Address;
                     if (unicast.IPv4Mask != null)
                     {
-                        IPv4Mask = (IPAddress)unicast.IPv4Mask;
+                        IPv4Mask = unicast.IPv4Mask;
                     }
                 }
             }

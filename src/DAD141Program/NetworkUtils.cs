@@ -27,7 +27,7 @@ namespace DAD141Program
             // The four address bytes are packed into an int in machine byte order, which on
             // little-endian Windows keeps network order in memory, as SendARP expects. The return
             // code is not checked, so an unresolved address comes back as six zero bytes.
-            int ret = SendARP(BitConverter.ToInt32(ipAddress.GetAddressBytes(), 0),
+            SendARP(BitConverter.ToInt32(ipAddress.GetAddressBytes(), 0),
                 0, bytes, ref lLen);
 
             return bytes;

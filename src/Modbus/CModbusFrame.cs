@@ -231,7 +231,7 @@ namespace Modbus
                         case 4:
                             // The byte count is halved into a register count, so an odd count
                             // drops its last byte: 5 bytes gives 2 registers.
-                            size = (int)(ret.FrameImage[8] >> 1);
+                            size = ret.FrameImage[8] >> 1;
                             i = 9;
                             if (i + size * 2 > ret.FrameImage.Length)
                             {
@@ -349,7 +349,7 @@ namespace Modbus
             myFrame.FrameImage[8] = (byte)((myFrame.regStart >> 8) & 0xFF);
             myFrame.FrameImage[9] = (byte)(myFrame.regStart & 0xFF);
             // Register value
-            myFrame.FrameImage[10] = (byte)((Data >> 8) % 255);
+            myFrame.FrameImage[10] = (byte)((Data >> 8) & 255);
             myFrame.FrameImage[11] = (byte)(Data & 255);
             return myFrame;
         }
@@ -516,7 +516,7 @@ namespace Modbus
             try
             {
                 sb = new StringBuilder();
-                if (responseframe == true)
+                if (responseframe)
                 {
                     sb.Append("resp:");
                     sb.Append(FrameImage[7].ToString("X2"));
