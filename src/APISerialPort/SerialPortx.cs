@@ -89,16 +89,16 @@ namespace APISerialPort
         /// </summary>
         void ReadPort()
         {
-            byte[] bb = new byte[2048];
+            byte[] buffer = new byte[2048];
             while (port.IsOpen)
             {
                 try
                 {
-                    int nn = port.BaseStream.Read(bb, 0, bb.Length);
-                    if (nn > 0 && ReceivedEvent != null)
+                    int count = port.BaseStream.Read(buffer, 0, buffer.Length);
+                    if (count > 0 && ReceivedEvent != null)
                     {
-                        byte[] rxdata = new byte[nn];
-                        Array.Copy(bb, rxdata, nn);
+                        byte[] rxdata = new byte[count];
+                        Array.Copy(buffer, rxdata, count);
                         ReceivedEvent(this, rxdata, new SerialReceivedEventArgs(SerialReceived.ReceivedChars));
                     }
                 }

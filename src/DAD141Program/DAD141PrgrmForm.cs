@@ -480,12 +480,12 @@ namespace DAD141Program {
                     else
                         ep = new IPEndPoint((IPAddress)cbxComport.SelectedItem,23);
                     if(!ep.ToString().Equals("192.168.0.100:23")) {
-                        StringBuilder gg = new StringBuilder();
-                        gg.Append("Older DAD141 modules does not support\r\n");
-                        gg.Append("other IPv4 Address than \"192.168.0.100\"\r\n\n");
-                        gg.Append("Do you want to continue with\r\n");
-                        gg.Append("\"" + ep.Address.ToString() + "\" -?");
-                        if(MessageBox.Show(gg.ToString(),"IPv4 Address",MessageBoxButtons.YesNo,MessageBoxIcon.Question)
+                        StringBuilder question = new StringBuilder();
+                        question.Append("Older DAD141 modules does not support\r\n");
+                        question.Append("other IPv4 Address than \"192.168.0.100\"\r\n\n");
+                        question.Append("Do you want to continue with\r\n");
+                        question.Append("\"" + ep.Address.ToString() + "\" -?");
+                        if(MessageBox.Show(question.ToString(),"IPv4 Address",MessageBoxButtons.YesNo,MessageBoxIcon.Question)
                             == DialogResult.Yes) {
                             this.toolStripStatusLabel1.Text = "Trying " + ep.Address.ToString() + " ...";
                             sc.BeginConnect(ep,new AsyncCallback(ConnectDoneCallback),sc);
@@ -579,15 +579,15 @@ namespace DAD141Program {
         /// Receive that throws on close lets the loop exit.
         /// </summary>
         private void NetThread(IPEndPoint ie) {
-            byte[] bb = new byte[2048];
+            byte[] buffer = new byte[2048];
             NetThreadActive = true;
             while(NetThreadActive) {
                 try {
-                    int nn = this.sc.Receive(bb);
-                    if(nn > 0) {
-                        byte[] ss = new byte[nn];
-                        Array.Copy(bb,ss,nn);
-                        this.sp_ReceivedEvent(this.sc,ss,new SerialReceivedEventArgs(SerialReceived.ReceivedChars));
+                    int count = this.sc.Receive(buffer);
+                    if(count > 0) {
+                        byte[] rxdata = new byte[count];
+                        Array.Copy(buffer,rxdata,count);
+                        this.sp_ReceivedEvent(this.sc,rxdata,new SerialReceivedEventArgs(SerialReceived.ReceivedChars));
                     }
                 } catch { }
             }
@@ -635,15 +635,15 @@ namespace DAD141Program {
         /// matches through "D:141".
         /// </summary>
         private bool CheckID(string Answer) {
-            bool x = false;
+            bool found = false;
             string[] id = { "D:141","D:142","D:1850" };
             foreach(string s in id) {
                 if(Answer.Contains(s)) {
-                    x = true;
+                    found = true;
                     break;
                 }
             }
-            return x;
+            return found;
         }
         #endregion
 
@@ -735,7 +735,7 @@ namespace DAD141Program {
                                     State.Main = PgrmMainState.MainState.Erase;
                                 } else if(State.Retries++ < 5) { // Re-verify ID
                                     Send("ID\r");
-                                    State.ResetN();
+                                    State.ResetKeepRetries();
                                     t1 = 2;
                                 } else ErrMsg("Can't access DAD" + IDName.Substring(2,3) + ".");
                             } else ErrMsg("Can't access DAD" + IDName.Substring(2,3) + ".");
@@ -758,7 +758,7 @@ namespace DAD141Program {
                                 toolStripStatusLabel1.Text = "Connecting to Loader";
                                 State.Sub++; t1 = 60;
                             } else { // try reconnect ID
-                                Send("ID\r"); State.ResetN(); t1 = 2;
+                                Send("ID\r"); State.ResetKeepRetries(); t1 = 2;
                             }
                             break;
                         case 1:
@@ -776,7 +776,7 @@ namespace DAD141Program {
                                 this.Send("E\r"); this.t1 = 60;
                                 State.Main = PgrmMainState.MainState.Erase;
                             } else {
-                                Send("ID\r"); State.ResetN(); t1 = 2;
+                                Send("ID\r"); State.ResetKeepRetries(); t1 = 2;
                             }
                             break;
                     }

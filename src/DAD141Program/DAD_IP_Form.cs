@@ -235,15 +235,15 @@ namespace DAD141Program {
             lvDevices.Items.Clear();
             Cursor = Cursors.WaitCursor;
             using(Socket s = new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp)) {
-                byte[] bb = new byte[512];
+                byte[] buffer = new byte[512];
                 s.EnableBroadcast = true;
                 s.SendTo(CModbusFrame.CreateModBusRequest(0,255,0,2).ToByteArray(),new IPEndPoint(conn.BroadCastAddr,502));
                 DateTime end = DateTime.Now.AddSeconds(1);
                 while(s.Poll((int)Math.Max(0,(end - DateTime.Now).TotalMilliseconds * 1000),SelectMode.SelectRead)) {
                     EndPoint ep = new IPEndPoint(IPAddress.Any,0);
-                    int nn = s.ReceiveFrom(bb,ref ep);
-                    byte[] rx = new byte[nn];
-                    Array.Copy(bb,rx,nn);
+                    int count = s.ReceiveFrom(buffer,ref ep);
+                    byte[] rx = new byte[count];
+                    Array.Copy(buffer,rx,count);
                     // An answer that does not parse into registers has no ID and is left out.
                     try {
                         RxFrame f = new RxFrame(CModbusFrame.CreateModbusFrame(rx),ep);

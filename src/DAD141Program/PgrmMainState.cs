@@ -123,7 +123,7 @@ namespace DAD141Program
         /// <summary>
         /// Reset to idle but leave the retry counter alone.
         /// </summary>
-        public void ResetN()
+        public void ResetKeepRetries()
         {
             // Use this when a retry count must carry across a return to Idle; Reset would clear
             // it.
