@@ -136,11 +136,11 @@ namespace Dad141Device
         }
 
         /// <summary>Reads commands from one stream and writes the answers to another; false when it restarts.</summary>
-        bool Serve(Stream s, Stream output)
+        bool Serve(Stream input, Stream output)
         {
             StringBuilder line = new StringBuilder();
             int c;
-            while ((c = s.ReadByte()) >= 0)
+            while ((c = input.ReadByte()) >= 0)
             {
                 if (c != '\r')
                 {
@@ -151,11 +151,11 @@ namespace Dad141Device
                 string cmd = line.ToString().Trim();
                 string answer = Handle(cmd, out restart);
                 line.Length = 0;
-                Console.WriteLine("{0} -> {1}", cmd, answer == null ? "(silent)" : answer.Replace("\x06", "ACK").Replace("\x15", "NAK").Trim());
+                Console.WriteLine("{0} -> {1}", cmd, answer == null ? "(silent)" : answer.Replace(ACK, "ACK").Replace(NAK, "NAK").Trim());
                 if (answer != null)
                 {
-                    byte[] bb = Encoding.ASCII.GetBytes(answer);
-                    output.Write(bb, 0, bb.Length);
+                    byte[] bytes = Encoding.ASCII.GetBytes(answer);
+                    output.Write(bytes, 0, bytes.Length);
                     output.Flush();
                 }
                 if (restart)
@@ -199,12 +199,12 @@ namespace Dad141Device
         {
             // One stream each way: Mono's FileStream, reading and writing through one buffer, sends
             // the bytes it read back out with the next answer.
-            FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
+            FileStream input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
             FileStream output = new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
-            open.Add(fs);
+            open.Add(input);
             open.Add(output);
             // On a serial line a restart keeps the line: the next command goes to the new mode.
-            Run(() => { while (!Serve(fs, output)) { } });
+            Run(() => { while (!Serve(input, output)) { } });
         }
 
         /// <summary>Answer Modbus read-input-registers requests (function 4) on UDP.</summary>
@@ -219,24 +219,24 @@ namespace Dad141Device
                 while (true)
                 {
                     IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
-                    byte[] rq = udp.Receive(ref from);
-                    if (rq.Length < 12 || rq[7] != 4)
+                    byte[] request = udp.Receive(ref from);
+                    if (request.Length < 12 || request[7] != 4)
                         continue;
-                    int start = (rq[8] << 8) + rq[9], count = (rq[10] << 8) + rq[11];
-                    byte[] rs = new byte[9 + 2 * count];
-                    Array.Copy(rq, rs, 4);
-                    rs[4] = (byte)((3 + 2 * count) >> 8);
-                    rs[5] = (byte)(3 + 2 * count);
-                    rs[6] = rq[6];
-                    rs[7] = 4;
-                    rs[8] = (byte)(2 * count);
+                    int start = (request[8] << 8) + request[9], count = (request[10] << 8) + request[11];
+                    byte[] response = new byte[9 + 2 * count];
+                    Array.Copy(request, response, 4);
+                    response[4] = (byte)((3 + 2 * count) >> 8);
+                    response[5] = (byte)(3 + 2 * count);
+                    response[6] = request[6];
+                    response[7] = 4;
+                    response[8] = (byte)(2 * count);
                     // Register 1 holds the AD setting, low byte first; the others read 0.
                     if (start <= 1 && 1 < start + count)
                     {
-                        rs[9 + 2 * (1 - start)] = (byte)AD;
-                        rs[10 + 2 * (1 - start)] = (byte)(AD >> 8);
+                        response[9 + 2 * (1 - start)] = (byte)AD;
+                        response[10 + 2 * (1 - start)] = (byte)(AD >> 8);
                     }
-                    udp.Send(rs, rs.Length, from);
+                    udp.Send(response, response.Length, from);
                     Console.WriteLine("Modbus search from {0} answered", from);
                 }
             });
