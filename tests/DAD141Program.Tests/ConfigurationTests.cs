@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DAD141Program.Tests
 {
-    /// <summary>Job 9: the real program's per-user configuration, from its own start.</summary>
+    /// <summary>The real program's per-user configuration, from its own start.</summary>
     public class ConfigurationTests
     {
         static readonly string Packaged = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DAD141Program.conf");
@@ -38,7 +38,7 @@ namespace DAD141Program.Tests
         }
 
         [Fact]
-        public void Job9_CreatedEmptyThenFilledWithTheDefaults()
+        public void CreatedEmptyThenFilledWithTheDefaults()
         {
             XmlElement root = Start("empty");
             Assert.Equal(SerialPort.GetPortNames().FirstOrDefault() ?? "192.168.0.100", root["COMPort"].InnerText);
@@ -47,7 +47,7 @@ namespace DAD141Program.Tests
         }
 
         [Fact]
-        public void Job9_CopiedFromThePackagedFileBesideTheExe()
+        public void CopiedFromThePackagedFileBesideTheExe()
         {
             string packaged = "<DAD141Program><COMPort>/dev/ttyUSB7</COMPort><IPConfig><IPv4Addr>127.0.0.1</IPv4Addr><PORT>2424</PORT></IPConfig></DAD141Program>";
             File.WriteAllText(Packaged, packaged);

@@ -40,11 +40,11 @@ namespace DAD141Program.Tests
         [Fact]
         public void SearchRequestAndItsAnswer()
         {
-            byte[] rq = CModbusFrame.CreateModBusRequest(0, 255, 0, 2).ToByteArray();
-            Assert.Equal(new byte[] { 0, rq[1], 0, 0, 0, 6, 255, 4, 0, 0, 0, 2 }, rq);
-            CModbusFrame rs = CModbusFrame.CreateModbusFrame(new byte[] { 0, rq[1], 0, 0, 0, 7, 255, 4, 4, 0, 0, 0x12, 0x01 });
-            Assert.Equal(new ushort[] { 0, 0x1201 }, rs.Data);
-            Assert.Equal(0x0112, new RxFrame(rs, new IPEndPoint(IPAddress.Loopback, 502)).ID);
+            byte[] request = CModbusFrame.CreateModBusRequest(0, 255, 0, 2).ToByteArray();
+            Assert.Equal(new byte[] { 0, request[1], 0, 0, 0, 6, 255, 4, 0, 0, 0, 2 }, request);
+            CModbusFrame response = CModbusFrame.CreateModbusFrame(new byte[] { 0, request[1], 0, 0, 0, 7, 255, 4, 4, 0, 0, 0x12, 0x01 });
+            Assert.Equal(new ushort[] { 0, 0x1201 }, response.Data);
+            Assert.Equal(0x0112, new RxFrame(response, new IPEndPoint(IPAddress.Loopback, 502)).ID);
         }
 
         [Fact]

@@ -8,8 +8,8 @@ using Xunit;
 
 namespace DAD141Program.Tests
 {
-    /// <summary>The jobs of the main form, end to end against the DAD 141 stand-in.</summary>
-    public class JobTests
+    /// <summary>The main form, end to end against the DAD 141 stand-in.</summary>
+    public class MainFormTests
     {
         static Dad141Device.Dad141Device Device(int ad, bool bootloader, out int port)
         {
@@ -21,7 +21,7 @@ namespace DAD141Program.Tests
         }
 
         [Fact]
-        public void Job1_StartShowsTitleConnectionsAndIdleState()
+        public void StartShowsTitleConnectionsAndIdleState()
         {
             using (Harness h = new Harness(2323))
             {
@@ -37,7 +37,7 @@ namespace DAD141Program.Tests
         }
 
         [Fact]
-        public void Job2_OpenStartsInPathStoresFolderAndLoads()
+        public void OpenStartsInPathStoresFolderAndLoads()
         {
             string start = Directory.CreateDirectory(Path.Combine(Harness.Dir, "start")).FullName;
             string hex = Path.Combine(Directory.CreateDirectory(Path.Combine(Harness.Dir, "chosen")).FullName, "fw.hex");
@@ -62,7 +62,7 @@ namespace DAD141Program.Tests
         }
 
         [Fact]
-        public void Job3_DropLoadsTheFirstFileThatExists()
+        public void DropLoadsTheFirstFileThatExists()
         {
             string first = Harness.WriteFile("first.hex", Harness.TwoPages);
             string second = Harness.WriteFile("second.hex", Harness.TwoPages);
@@ -76,7 +76,7 @@ namespace DAD141Program.Tests
         }
 
         [Fact]
-        public void Job4_DialogFindsTheStandInAndProgramConnectsToIt()
+        public void DialogFindsTheStandInAndProgramConnectsToIt()
         {
             int port;
             using (Dad141Device.Dad141Device dev = Device(5, false, out port))
@@ -112,7 +112,7 @@ namespace DAD141Program.Tests
         }
 
         [Fact]
-        public void Job4_MalformedAddressAddsNothingAndKeepsTheConfig()
+        public void MalformedAddressAddsNothingAndKeepsTheConfig()
         {
             using (Harness h = new Harness(2323))
             {
@@ -134,7 +134,7 @@ namespace DAD141Program.Tests
         }
 
         [Fact]
-        public void Job5_ProgramOverTcpScansEntersBootloaderAndWritesTheImage()
+        public void ProgramOverTcpScansEntersBootloaderAndWritesTheImage()
         {
             int port;
             using (Dad141Device.Dad141Device dev = Device(2, false, out port))
@@ -151,7 +151,7 @@ namespace DAD141Program.Tests
         }
 
         [Fact]
-        public void Job5_UnalignedStartShowsItsFirstRecord()
+        public void UnalignedStartShowsItsFirstRecord()
         {
             int port;
             using (Dad141Device.Dad141Device dev = Device(0, true, out port))
@@ -169,7 +169,7 @@ namespace DAD141Program.Tests
         }
 
         [Fact]
-        public void Job6_ProgramOverSerialFromAnErasedBootloader()
+        public void ProgramOverSerialFromAnErasedBootloader()
         {
             using (SerialPair pair = new SerialPair())
             using (Dad141Device.Dad141Device dev = new Dad141Device.Dad141Device(0, true))
@@ -185,7 +185,7 @@ namespace DAD141Program.Tests
         }
 
         [Fact]
-        public void Job7_NoConnectionSelected()
+        public void NoConnectionSelected()
         {
             using (Harness h = new Harness(2323))
             {
@@ -197,7 +197,7 @@ namespace DAD141Program.Tests
         }
 
         [Fact]
-        public void Job7_NakToARecordFailsAtItsAddress()
+        public void NakToARecordFailsAtItsAddress()
         {
             int port;
             using (Dad141Device.Dad141Device dev = Device(0, true, out port))
@@ -214,7 +214,7 @@ namespace DAD141Program.Tests
         }
 
         [Fact]
-        public void Job7_NoAnswerToTheScanTimesOut()
+        public void NoAnswerToTheScanTimesOut()
         {
             TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
             silent.Start();
@@ -235,7 +235,7 @@ namespace DAD141Program.Tests
         }
 
         [Fact]
-        public void Job7_PortThatCannotOpenShowsItsError()
+        public void PortThatCannotOpenShowsItsError()
         {
             using (Harness h = new Harness(2323))
             {
@@ -247,7 +247,7 @@ namespace DAD141Program.Tests
         }
 
         [Fact]
-        public void Job8_ExitClosesTheSocketAndTheWindow()
+        public void ExitClosesTheSocketAndTheWindow()
         {
             int port;
             using (Dad141Device.Dad141Device dev = Device(63, false, out port))
